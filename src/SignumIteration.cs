@@ -1,0 +1,15 @@
+#region SMath Headers
+using SMath.Math;
+using SMath.Manager;
+using SMath.Math.Primitives;
+#endregion
+
+namespace NonlinearSolvers.Primitives
+{
+    /// <summary>
+    /// Empty placeholder for a future iteration method; no members yet.
+    /// </summary>
+    public class SignumIteration
+    {
+    }
+}
