@@ -1,8 +1,6 @@
 using System;
 using System.Text;
 using SMath.Manager;
-using SMath.Math.Symbolic;
-using SMath.Controls;
 using SMath.Math;
 
 namespace NonlinearSolvers.Primitives
@@ -47,7 +45,7 @@ namespace NonlinearSolvers.Primitives
         public static bool IsSupport(Term root) {
             if (root.Text != SMathPrimitiveName)
                 return false;
-            else if (root.ChildCount >= 2 && root.ChildCount <= 4)
+            else if (root.ArgsCount >= 2 && root.ArgsCount <= 4)
                 return true;
             else
                 return false;
@@ -56,21 +54,21 @@ namespace NonlinearSolvers.Primitives
 
             // Arguments are preprocessed in order against the shared context, which is passed by
             // ref and may be changed by each call.
-            Decision.Preprocessing(args[0], ref context);
-            Decision.Preprocessing(args[1], ref context); 
+            Computation.Preprocessing(args[0], ref context);
+            Computation.Preprocessing(args[1], ref context); 
 
             // The third and fourth arguments are preprocessed only when the call supplies them.
-            if (root.ChildCount < 3)
-                Converter.ToTerms("0");
+            if (root.ArgsCount < 3)
+                TermsConverter.ToTerms("0");
             else
-                Decision.Preprocessing(args[2], ref context);
+                Computation.Preprocessing(args[2], ref context);
 
-            if (root.ChildCount < 4)
-                Converter.ToTerms("0");
+            if (root.ArgsCount < 4)
+                TermsConverter.ToTerms("0");
             else
-                Decision.Preprocessing(args[3], ref context);
+                Computation.Preprocessing(args[3], ref context);
             // Always sets result to a text term and returns true, whatever the arguments.
-            result = Converter.ToTerms("\"under development :)\"");
+            result = TermsConverter.ToTerms("\"under development :)\"");
             return true;
         }
         /// <summary>

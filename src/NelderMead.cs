@@ -304,8 +304,8 @@ namespace NonlinearSolvers.Primitives
             int x = 0;
             int h = 0;
             int l = 0;
-            // numOfVariables is used throughout as the number of vertices: it bounds the loop,
-            // averages values and sets the centroid divisor.
+            // numOfVariables is used throughout as the number of vertices: it bounds the loop
+            // and averages values.
             int numOfFunctions = SharedFunctions.getNumOfFunctions(context.Scope, functions, simplex);
             int numOfVariables = SharedFunctions.getNumOfElements(context.Scope, simplex);
 
@@ -314,6 +314,8 @@ namespace NonlinearSolvers.Primitives
 
             Term[] count_functions = TermsConverter.ToTerms(numOfFunctions.ToString());
             Term[] count_variables = TermsConverter.ToTerms(numOfVariables.ToString());
+            // The centroid is that of the vertices other than l, so it is divided by one less.
+            Term[] count_others = TermsConverter.ToTerms((numOfVariables - 1).ToString());
 
 
             // Objective = Σ f_k² / 2. For example, residuals 3 and 4 give (9 + 16)/2 = 12.5. With
@@ -458,7 +460,11 @@ namespace NonlinearSolvers.Primitives
                 tmp.AddRange(vector1);
                 tmp.AddRange(count_variables);
                 tmp.Add(new Term(Functions.Sum, TermType.Function, 4));
-                tmp.AddRange(count_variables);
+                tmp.AddRange(simplex);
+                tmp.Add(new Term(l.ToString(), TermType.Constant, 0));
+                tmp.Add(new Term(Functions.El, TermType.Function, 2));
+                tmp.Add(new Term("-", TermType.Operator, 2));
+                tmp.AddRange(count_others);
                 tmp.Add(new Term("/", TermType.Operator, 2));
                 tmp.Add(new Term(Functions.Eval, TermType.Function, 1));
                 yc = Computation.Preprocessing(tmp.ToArray(), ref context);
@@ -576,7 +582,11 @@ namespace NonlinearSolvers.Primitives
                         tmp.AddRange(vector1);
                         tmp.AddRange(count_variables);
                         tmp.Add(new Term(Functions.Sum, TermType.Function, 4));
-                        tmp.AddRange(count_variables);
+                        tmp.AddRange(simplex);
+                        tmp.Add(new Term(l.ToString(), TermType.Constant, 0));
+                        tmp.Add(new Term(Functions.El, TermType.Function, 2));
+                        tmp.Add(new Term("-", TermType.Operator, 2));
+                        tmp.AddRange(count_others);
                         tmp.Add(new Term("/", TermType.Operator, 2));
                         tmp.Add(new Term("*", TermType.Operator, 2));
                         tmp.Add(new Term("+", TermType.Operator, 2));

@@ -1,7 +1,6 @@
 #region SMath Headers
 using SMath.Math;
 using SMath.Manager;
-using SMath.Math.Primitives;
 #endregion
 
 namespace NonlinearSolvers.Primitives

@@ -4,7 +4,6 @@
 #region SMath Headers
 using SMath.Math;
 using SMath.Manager;
-using SMath.Math.Primitives;
 #endregion
 
 namespace NonlinearSolvers.Primitives
@@ -34,7 +33,7 @@ namespace NonlinearSolvers.Primitives
         {
             // Reads args[0] only, so it assumes at least one argument; with none this indexing
             // throws.
-            result = CashCaculator.SharedFunctions.pattern2std(args[0], ref context);
+            result = SharedFunctions.pattern2std(args[0], ref context);
             return true;
         }
 
