@@ -1,11 +1,12 @@
-using SMath.Manager;
+using NonlinearSolvers;
 using Xunit;
 
 public class StartTests
 {
     [Fact]
-    public void HandsACallToTheHandlerThatTakesIt_AndLeavesAnyOtherUnhandled()
+    public void ListsEveryFunctionForm_HandsACallToTheHandlerThatTakesIt_AndLeavesAnyOtherUnhandled()
     {
+        Assert.Equal(32, new NonlinearSolversPlugin().TermsHandled.Length);
         Assert.Equal("mat(x, y, 2, 1)", Host.Run("TEST(mat(x, y, 2, 1)=mat(1, 2, 2, 1))"));
         Assert.Null(Host.Run("BDQRF(x, 1)"));
         Assert.Null(Host.Run("Solve(x, 1)"));

@@ -31,7 +31,7 @@ namespace SMath.Math.Numeric
             return new Node(term.Text, term.Type);
         }
 
-        public static string Format(double value) => value.ToString("R", CultureInfo.InvariantCulture);
+        static string Format(double value) => value.ToString("R", CultureInfo.InvariantCulture);
 
         public static Term[] ToTerms(Node node)
         {
@@ -73,7 +73,7 @@ namespace SMath.Math.Numeric
             return node.Text == "-" && args.Length == 1 ? Negate(args[0]) : new Node(node.Text, node.Type, args);
         }
 
-        public static Node Substitute(Node node, string name, Node value)
+        static Node Substitute(Node node, string name, Node value)
         {
             if (node.IsNumber) return node;
             if (node.Args.Length == 0) return node.Text == name ? value : node;
