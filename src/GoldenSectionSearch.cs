@@ -21,13 +21,24 @@ namespace NonlinearSolvers.Primitives
             if (showSummary | saveSummary) summary.AddLine(new[] { "i", "lower", "upper" }, saveSummary);
 
             double a = value(lower), b = value(upper), epsilon = value(tolerance), ratio = (Math.Sqrt(5) - 1) / 2;
+            double c = b - ratio * (b - a), d = a + ratio * (b - a), fc = f(c), fd = f(d);
             int i = 0;
+            // Each pass keeps one inner point, and its value, as an inner point of the narrower bracket.
             for (; i < maxIterations && Math.Abs(b - a) >= epsilon; i++)
             {
                 if (showSummary | saveSummary) summary.AddLine(scope, new[] { terms(i), terms(a), terms(b) }, saveSummary);
-                double c = b - ratio * (b - a), d = a + ratio * (b - a);
-                if (minimize ? f(c) < f(d) : f(c) > f(d)) b = d;
-                else a = c;
+                if (minimize ? fc < fd : fc > fd)
+                {
+                    (b, d, fd) = (d, c, fc);
+                    c = b - ratio * (b - a);
+                    fc = f(c);
+                }
+                else
+                {
+                    (a, c, fc) = (c, d, fd);
+                    d = a + ratio * (b - a);
+                    fd = f(d);
+                }
             }
             return new Term[][] { terms((a + b) / 2), terms(i), summary.GetMatrix() };
         }

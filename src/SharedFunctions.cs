@@ -26,6 +26,9 @@ namespace NonlinearSolvers.Primitives
 
         internal static Term number(int value) => new Term(value.ToString(), TermType.Operand, 0);
 
+        internal static bool isMatrix(Term[] terms) =>
+            terms[^1].Type == TermType.Function && terms[^1].Text == Functions.Mat;
+
         static bool isEquation(Term[] terms) =>
             terms.Length > 0 && terms[^1].Type == TermType.Operator && terms[^1].Text == "≡" && terms[^1].ArgsCount == 2;
 
@@ -107,15 +110,15 @@ namespace NonlinearSolvers.Primitives
         /// <summary>The number of elements of a matrix; 0 for a scalar.</summary>
         public static int getNumOfElements(EvaluationContext scope, Term[] terms)
         {
-            Term last = evaluate(scope, terms)[^1];
-            return last.Type == TermType.Function && last.Text == Functions.Mat ? last.ArgsCount - 2 : 0;
+            Term[] value = evaluate(scope, terms);
+            return isMatrix(value) ? value[^1].ArgsCount - 2 : 0;
         }
 
         /// <summary>The result times its units, a matrix with the rows and columns of a matrix pattern.</summary>
         public static Term[] PostProcessing(EvaluationContext scope, Term[] result, Term[] units, Term[] pattern, ref Store context)
         {
             Term[] value = evaluate(scope, result.Concat(units).Append(new Term("*", TermType.Operator, 2)));
-            if (value[^1].Text != Functions.Mat || pattern[^1].Text != Functions.Mat || value[^1].ArgsCount != pattern[^1].ArgsCount)
+            if (!isMatrix(value) || !isMatrix(pattern) || value[^1].ArgsCount != pattern[^1].ArgsCount)
                 return value;
             Term[][] shape = Expression.Split(pattern, pattern.Length - 1);
             return evaluate(scope, value[..^3].Concat(shape[^2]).Concat(shape[^1]).Append(pattern[^1]));

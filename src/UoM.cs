@@ -11,7 +11,7 @@ namespace NonlinearSolvers.Primitives
         public static Term[] getUnits(EvaluationContext scope, Term[] terms)
         {
             Term[] value = SharedFunctions.evaluate(scope, terms);
-            while (value[^1].Type == TermType.Function && value[^1].Text == Functions.Mat)
+            while (SharedFunctions.isMatrix(value))
                 value = Expression.SplitSingle(value, value.Length - 1, 0);
             // A zero has the units of a one: 0*'m gives 'm.
             value = value.Select(t => t.Text == "0" || t.Text == "-0" ? new Term("1", t.Type, 0) : t).ToArray();
