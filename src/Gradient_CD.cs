@@ -9,7 +9,7 @@ namespace NonlinearSolvers.Primitives
         public static Term[] getGradient(EvaluationContext scope, Term[] g, Term[] x, Term[] perturbation)
         {
             Term[][] d = Jacobian_CD.differences(scope, v => SharedFunctions.setValues(scope, g, v), x, perturbation);
-            return SharedFunctions.evaluate(scope, Jacobian.build(SharedFunctions.getNumOfElements(scope, x), 0, (i, j) => d[i - 1]));
+            return SharedFunctions.evaluate(scope, SharedFunctions.build(SharedFunctions.getNumOfElements(scope, x), 0, (i, j) => d[i - 1]));
         }
     }
 }

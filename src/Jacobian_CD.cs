@@ -15,8 +15,8 @@ namespace NonlinearSolvers.Primitives
         {
             Term[][] columns = differences(scope, f, x, perturbation);
             int m = SharedFunctions.getNumOfElements(scope, columns[0]);
-            return SharedFunctions.evaluate(scope, Jacobian.build(m, SharedFunctions.getNumOfElements(scope, x),
-                (i, j) => Jacobian.element(columns[j - 1], m, i)));
+            return SharedFunctions.evaluate(scope, SharedFunctions.build(m, SharedFunctions.getNumOfElements(scope, x),
+                (i, j) => SharedFunctions.element(columns[j - 1], m, i)));
         }
 
         /// <summary>

@@ -29,6 +29,23 @@ namespace NonlinearSolvers.Primitives
         internal static bool isMatrix(Term[] terms) =>
             terms[^1].Type == TermType.Function && terms[^1].Text == Functions.Mat;
 
+        /// <summary>The m×n matrix of entry(i, j), a 0 standing for a scalar: the bare entry when both are.</summary>
+        internal static Term[] build(int m, int n, Func<int, int, Term[]> entry)
+        {
+            var terms = new List<Term>();
+            int rows = Math.Max(m, 1), cols = Math.Max(n, 1);
+            for (int i = 1; i <= rows; i++)
+                for (int j = 1; j <= cols; j++)
+                    terms.AddRange(entry(i, j));
+            if (m > 0 || n > 0)
+                terms.AddRange(new[] { number(rows), number(cols), new Term(Functions.Mat, TermType.Function, rows * cols + 2) });
+            return terms.ToArray();
+        }
+
+        /// <summary>Element i of a matrix of count elements; a scalar (count 0) itself.</summary>
+        internal static Term[] element(Term[] terms, int count, int i) =>
+            count == 0 ? terms : terms.Append(number(i)).Append(new Term(Functions.El, TermType.Function, 2)).ToArray();
+
         static bool isEquation(Term[] terms) =>
             terms.Length > 0 && terms[^1].Type == TermType.Operator && terms[^1].Text == "≡" && terms[^1].ArgsCount == 2;
 
@@ -57,10 +74,8 @@ namespace NonlinearSolvers.Primitives
             functions = substitute(functions, t => isEquation(new[] { t }) ? new[] { new Term("-", TermType.Operator, 2) } : null);
             List<string> names = (isEquation(variables) ? Expression.SplitSingle(variables, variables.Length - 1, 0) : functions)
                 .Where(isName).Select(t => t.Text).Distinct().ToList();
-            bool vector = getNumOfElements(scope, stripLHS(variables)) > 0;
-            return substitute(functions, t => !isName(t) || !names.Contains(t.Text) ? null : vector
-                ? new[] { new Term(StandardUnknown, TermType.Operand, 0), number(names.IndexOf(t.Text) + 1), new Term(Functions.El, TermType.Function, 2) }
-                : getVariable(functions));
+            int count = getNumOfElements(scope, stripLHS(variables));
+            return substitute(functions, t => isName(t) && names.Contains(t.Text) ? element(getVariable(functions), count, names.IndexOf(t.Text) + 1) : null);
         }
 
         public static Term[] getVariable(Term[] functions) => new[] { new Term(StandardUnknown, TermType.Operand, 0) };
@@ -69,16 +84,7 @@ namespace NonlinearSolvers.Primitives
         public static Term[] mapUnknowns2std(EvaluationContext scope, Term[] functions, Term[] startValues, Term[] variable)
         {
             int n = getNumOfElements(scope, startValues);
-            if (n == 0) return variable;
-            var terms = new List<Term>();
-            for (int i = 1; i <= n; i++)
-            {
-                terms.AddRange(variable);
-                terms.Add(number(i));
-                terms.Add(new Term(Functions.El, TermType.Function, 2));
-            }
-            terms.AddRange(new[] { number(n), number(1), new Term(Functions.Mat, TermType.Function, n + 2) });
-            return terms.ToArray();
+            return build(n, 0, (i, j) => element(variable, n, i));
         }
 
         /// <summary>The functions with the values, or an expression, in place of the standard unknown, evaluated.</summary>
