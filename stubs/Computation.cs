@@ -7,7 +7,7 @@ namespace SMath.Math
     public static class Functions
     {
         public const string Mat = "mat", Eval = "eval", El = "el", Sum = "sum", Sqrt = "sqrt", Abs = "abs", Sign = "sign",
-            Cols = "cols", Col = "col", Identity = "identity", If = "if";
+            Cols = "cols", Col = "col", Identity = "identity", If = "if", Sin = "sin", Cos = "cos", Tan = "tan", Exp = "exp", Ln = "ln";
         /// <summary>diff(f, v): the derivative of f by v, a symbol or a subexpression such as el(x, 2).</summary>
         public const string Diff = "diff";
     }

@@ -1,5 +1,5 @@
 // Stand-in for the worksheet host: evaluates a postfix expression as far as it can, leaving what
-// holds a symbol with no value as it is, and differentiates symbolically.
+// holds a symbol with no value as it is (eval refuses it), and differentiates symbolically.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -188,12 +188,26 @@ namespace SMath.Math.Numeric
             return Node.Matrix(m.Rows, m.Cols, inverse.ToRowMajorArray().Select(v => new Node(v)));
         }
 
+        static readonly Dictionary<string, Func<double, double>> Elementary = new Dictionary<string, Func<double, double>>
+        {
+            [Functions.Sin] = System.Math.Sin, [Functions.Cos] = System.Math.Cos, [Functions.Tan] = System.Math.Tan,
+            [Functions.Exp] = System.Math.Exp, [Functions.Ln] = System.Math.Log,
+        };
+
+        /// <summary>The names with no value that a term still holds, in order; a "string" is none.</summary>
+        static IEnumerable<string> Names(Node node) =>
+            node.IsNumber || node.Text.StartsWith("\"") ? Enumerable.Empty<string>() : node.Args.Length == 0 ? new[] { node.Text } : node.Args.SelectMany(Names);
+
         static Node Call(string name, params Node[] a)
         {
             switch (name, a.Length)
             {
                 case (Functions.Eval, 1):
+                    string undefined = Names(a[0]).FirstOrDefault();
+                    if (undefined != null) throw new Exception(undefined + " is not defined.");
                     return a[0];
+                case (_, 1) when Elementary.ContainsKey(name) && a[0].IsNumber && a[0].Units.Count == 0:
+                    return new Node(Elementary[name](a[0].Value));
                 case (Functions.El, 2) when a[0].IsMatrix && a[1].IsNumber:
                     return a[0].Elements[(int)a[1].Value - 1];
                 case (Functions.Sum, 1) when a[0].IsMatrix:
@@ -255,6 +269,16 @@ namespace SMath.Math.Numeric
                         return Binary("/", D(a[0]), Binary("*", new Node(2), n));
                     case (Functions.Abs, 1):
                         return Binary("*", Call(Functions.Sign, a[0]), D(a[0]));
+                    case (Functions.Sin, 1):
+                        return Binary("*", Call(Functions.Cos, a[0]), D(a[0]));
+                    case (Functions.Cos, 1):
+                        return Binary("*", Negate(Call(Functions.Sin, a[0])), D(a[0]));
+                    case (Functions.Tan, 1):
+                        return Binary("/", D(a[0]), Binary("^", Call(Functions.Cos, a[0]), new Node(2)));
+                    case (Functions.Exp, 1):
+                        return Binary("*", n, D(a[0]));
+                    case (Functions.Ln, 1):
+                        return Binary("/", D(a[0]), a[0]);
                 }
                 throw new Exception("Cannot differentiate " + n.Text + " symbolically.");
             }
