@@ -206,8 +206,8 @@ namespace SMath.Math.Numeric
                     string undefined = Names(a[0]).FirstOrDefault();
                     if (undefined != null) throw new Exception(undefined + " is not defined.");
                     return a[0];
-                case (_, 1) when Elementary.ContainsKey(name) && a[0].IsNumber && a[0].Units.Count == 0:
-                    return new Node(Elementary[name](a[0].Value));
+                case (_, 1) when Elementary.TryGetValue(name, out var function) && a[0].IsNumber && a[0].Units.Count == 0:
+                    return new Node(function(a[0].Value));
                 case (Functions.El, 2) when a[0].IsMatrix && a[1].IsNumber:
                     return a[0].Elements[(int)a[1].Value - 1];
                 case (Functions.Sum, 1) when a[0].IsMatrix:
