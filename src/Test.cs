@@ -23,16 +23,16 @@ namespace NonlinearSolvers.Primitives
 
         public static bool IsSupport(Term root)
         {
-            // Only the name is compared; argument count is not checked here.
-            if (root.Text == SMathPrimitiveName)
+            // The name is compared, and a call with no argument is refused, as LowLevelEvaluation
+            // reads args[0].
+            if (root.Text == SMathPrimitiveName && root.ArgsCount > 0)
                 return true;
             return false;
         }
 
         public static bool LowLevelEvaluation(Term root, Term[][] args, ref Store context, ref Term[] result)
         {
-            // Reads args[0] only, so it assumes at least one argument; with none this indexing
-            // throws.
+            // Reads args[0] only; IsSupport takes no call without it.
             result = SharedFunctions.pattern2std(args[0], ref context);
             return true;
         }

@@ -9,6 +9,7 @@ public class StartTests
         Assert.Equal(32, new NonlinearSolversPlugin().TermsHandled.Length);
         Assert.Equal("mat(x, y, 2, 1)", Host.Run("TEST(mat(x, y, 2, 1)=mat(1, 2, 2, 1))"));
         Assert.Null(Host.Run("BDQRF(x, 1)"));
+        Assert.Null(Host.Run("TEST()"));
         Assert.Null(Host.Run("Solve(x, 1)"));
     }
 
