@@ -92,11 +92,11 @@ namespace NonlinearSolvers.Primitives
         {
             Term[] function = Computation.Preprocessing(args[0], ref context);
             Term[] variable = Computation.Preprocessing(args[1], ref context);
-            Term[] initialVector = Computation.Preprocessing(args[2], ref context);
-            // Target vector.
-            Term[] targetVector = root.ArgsCount >= 4 ? Computation.Preprocessing(args[3], ref context) : TermsConverter.ToTerms("0");
+            Term[] bound_P2 = Computation.Preprocessing(args[2], ref context);
+            // Tolerance on f(x) (optional).
+            Term[] epsilon_fx = root.ArgsCount >= 4 ? Computation.Preprocessing(args[3], ref context) : TermsConverter.ToTerms("0");
             // Tolerance on the variable (optional).
-            Term[] units = root.ArgsCount >= 5 ? Computation.Preprocessing(args[4], ref context) : TermsConverter.ToTerms("0");
+            Term[] epsilon_Δx = root.ArgsCount >= 5 ? Computation.Preprocessing(args[4], ref context) : TermsConverter.ToTerms("0");
 
             Term[] pVal = SharedFunctions.pattern2std(args[1], ref context);
             // The solver works in a child store that copies the file name and the numeric settings
@@ -108,15 +108,15 @@ namespace NonlinearSolvers.Primitives
 
             function = SharedFunctions.equations2std(context.Scope, function, variable);
             variable = SharedFunctions.variables2std(context.Scope, variable);
-            initialVector = SharedFunctions.variables2std(context.Scope, initialVector);
+            bound_P2 = SharedFunctions.variables2std(context.Scope, bound_P2);
 
-            // The units are taken from |variable| + |initialVector|, so the result gets the common
+            // The units are taken from |variable| + |bound_P2|, so the result gets the common
             // unit of the bounds. PostProcessing reattaches them after all units are stripped
             // below.
             List<Term> list = new List<Term>();
             list.AddRange(variable);
             list.Add(new Term(Functions.Abs, TermType.Function, 1));
-            list.AddRange(initialVector);
+            list.AddRange(bound_P2);
             list.Add(new Term(Functions.Abs, TermType.Function, 1));
             list.Add(new Term("+", TermType.Operator, 2));
             Term[] globalUnits = UoM.getUnits(context.Scope, list.ToArray());
@@ -124,9 +124,9 @@ namespace NonlinearSolvers.Primitives
             // Remove unit in order to avoid errors in comparsion.
             function = UoM.remUnits(context.Scope, function);
             variable = UoM.remUnits(context.Scope, variable);
-            initialVector = UoM.remUnits(context.Scope, initialVector);
-            targetVector = UoM.remUnits(context.Scope, targetVector);
-            units = UoM.remUnits(context.Scope, units);
+            bound_P2 = UoM.remUnits(context.Scope, bound_P2);
+            epsilon_fx = UoM.remUnits(context.Scope, epsilon_fx);
+            epsilon_Δx = UoM.remUnits(context.Scope, epsilon_Δx);
 
             // Replace values null by default. 
             if (root.ArgsCount == 3) {
@@ -135,7 +135,7 @@ namespace NonlinearSolvers.Primitives
                 list.Add(new Term(GlobalParams.DecimalPlaces.ToString(), TermType.Operand, 0));
                 list.Add(new Term("-", TermType.Operator, 1));
                 list.Add(new Term("^", TermType.Operator, 2));
-                targetVector = Computation.Preprocessing(list.ToArray(), ref scope);
+                epsilon_fx = Computation.Preprocessing(list.ToArray(), ref scope);
             }
 
             // Optional argument.
@@ -159,7 +159,7 @@ namespace NonlinearSolvers.Primitives
                 saveSummary = TermsConverter.ToString(Computation.Preprocessing(args[8], ref context)) != "0" ? true : saveSummary;
             }
 
-            solution = trySolve(function, variable, initialVector, targetVector, units, maxIterations, showSummary, saveSummary, ref scope);
+            solution = trySolve(function, variable, bound_P2, epsilon_fx, epsilon_Δx, maxIterations, showSummary, saveSummary, ref scope);
 
             l1 = new List<Term>();
             l1.AddRange(SharedFunctions.PostProcessing(context.Scope, solution[0], globalUnits, pVal, ref context));
@@ -224,7 +224,7 @@ namespace NonlinearSolvers.Primitives
                    R_Xupp = null;
             Term[] h = null,
                    X = TermsConverter.ToTerms("10^300"),
-                   _X = null,
+                   curvature = null,
                    T = null,
                    P = null;
 
@@ -300,7 +300,7 @@ namespace NonlinearSolvers.Primitives
                 terms.Add(new Term("*", TermType.Operator, 2));
                 terms.Add(new Term("/", TermType.Operator, 2));
 
-                _X = Computation.Preprocessing(terms.ToArray(), ref context);
+                curvature = Computation.Preprocessing(terms.ToArray(), ref context);
 
                 // Slope b = (f(Xup) − f(Xdn)) / (2h) at P. Xupp briefly holds this slope before it
                 // is overwritten with the new estimate.
@@ -316,7 +316,7 @@ namespace NonlinearSolvers.Primitives
                 Xupp = Computation.Preprocessing(terms.ToArray(), ref context);
 
                 // Root of the quadratic through (Xdn, P, Xup), taken in the stable form P − 2T /
-                // (b·(1 + √(1 − 4·a·T / b²))) with a = _X and b = Xupp, which avoids cancellation
+                // (b·(1 + √(1 − 4·a·T / b²))) with a = curvature and b = Xupp, which avoids cancellation
                 // when a is small. Example f(x)=x²−2 on [1, 2]: h=0.5, P=1.5, T=0.25, a=1, b=3,
                 // giving 1.5 − 0.5/(3·(1+0.9428)) ≈ 1.41421.
                 terms.Clear();
@@ -328,7 +328,7 @@ namespace NonlinearSolvers.Primitives
                 terms.AddRange(one);
                 terms.AddRange(one);
                 terms.AddRange(four);
-                terms.AddRange(_X);
+                terms.AddRange(curvature);
                 terms.AddRange(T);
                 terms.Add(new Term("*", TermType.Operator, 2));
                 terms.Add(new Term("*", TermType.Operator, 2));
