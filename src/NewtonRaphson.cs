@@ -189,15 +189,15 @@ namespace NonlinearSolvers.Primitives
 		{
 			List<Term> tempListofTerms = new List<Term>();
 
-			Summary temp = new Summary("Newton-Raphson", context.FileName);
+			Summary summary = new Summary("Newton-Raphson", context.FileName);
 			if (showSummary || saveSummary)
-				temp.AddLine(new string[] { "i", "x", "J(x)", "f(x)" }, saveSummary);
+				summary.AddLine(new string[] { "i", "x", "J(x)", "f(x)" }, saveSummary);
 
 			int i = 0;
             Term[] negOne = TermsConverter.ToTerms("-1");
 
             Term[] x = startingValues;
-            Term[] newx = null;
+            Term[] step = null;
  	        Term[] y = null; 
 
             // The symbolic Jacobian is built once from the standardised functions and unknowns,
@@ -205,7 +205,7 @@ namespace NonlinearSolvers.Primitives
             Term[] variables = SharedFunctions.getVariable(functions);
             Term[] unknowns = SharedFunctions.mapUnknowns2std(context.Scope, functions, startingValues, variables);
             Term[] jacobian = Jacobian.getJacobian(functions, unknowns, context);
-            Term[] functions_std = null;
+            Term[] jacobianAtX = null;
 
 			bool shouldStop = false;
 			// The loop allows maxIterations + 1 passes; the last one only tests convergence.
@@ -213,35 +213,35 @@ namespace NonlinearSolvers.Primitives
 			{
 				y = SharedFunctions.setValues(context.Scope, functions, x);
 				shouldStop = SharedFunctions.isTargetBelowThreshold(context.Scope, y, epsilon_fx);
-				// newx is null on the first pass, so the step test starts at i = 1.
+				// step is null on the first pass, so the step test starts at i = 1.
 				if (i > 0 && !shouldStop)
 				{
-					shouldStop = SharedFunctions.isTargetBelowThreshold(context.Scope, newx, epsilon_Δx);
+					shouldStop = SharedFunctions.isTargetBelowThreshold(context.Scope, step, epsilon_Δx);
 				}
 
                 // the Jacobian must be updated at each iteration because the x may have changed
-                functions_std = SharedFunctions.setValues(context.Scope, jacobian, x);
+                jacobianAtX = SharedFunctions.setValues(context.Scope, jacobian, x);
 
 				// Rows are logged before the break, so the final converged row appears in the
 				// summary.
 				if (showSummary || saveSummary) 
-					temp.AddLine(context.Scope, new Term[][] { TermsConverter.ToTerms(i.ToString()), x, functions_std, y }, saveSummary);
+					summary.AddLine(context.Scope, new Term[][] { TermsConverter.ToTerms(i.ToString()), x, jacobianAtX, y }, saveSummary);
 
 				if (shouldStop) break;
 
 				// Postfix form of J^-1 * y; subtracting this step from x gives the Newton update.
-				tempListofTerms.Clear(); tempListofTerms.AddRange(functions_std); tempListofTerms.AddRange(negOne);
+				tempListofTerms.Clear(); tempListofTerms.AddRange(jacobianAtX); tempListofTerms.AddRange(negOne);
 				tempListofTerms.Add(new Term("^", TermType.Operator, 2)); tempListofTerms.AddRange(y);
 				tempListofTerms.Add(new Term("*", TermType.Operator, 2)); tempListofTerms.Add(new Term(Functions.Eval, TermType.Function, 1));
-				newx = Computation.Preprocessing(tempListofTerms.ToArray(), ref context);
+				step = Computation.Preprocessing(tempListofTerms.ToArray(), ref context);
 
-				tempListofTerms.Clear(); tempListofTerms.AddRange(x); tempListofTerms.AddRange(newx);
+				tempListofTerms.Clear(); tempListofTerms.AddRange(x); tempListofTerms.AddRange(step);
 				tempListofTerms.Add(new Term("-", TermType.Operator, 2)); tempListofTerms.Add(new Term(Functions.Eval, TermType.Function, 1));
 				x = Computation.Preprocessing(tempListofTerms.ToArray(), ref context);
 			}
 
 			if (shouldStop)
-				return new Term[][] { x, TermsConverter.ToTerms(i.ToString()), temp.GetMatrix() };
+				return new Term[][] { x, TermsConverter.ToTerms(i.ToString()), summary.GetMatrix() };
 			else
 				throw new Exception(String.Format(Translator.GetString("error_iterations"), --i));
 		}

@@ -220,15 +220,15 @@ namespace NonlinearSolvers.Primitives
 		{
 			List<Term> tempListofTerms = new List<Term>();
 
-			Summary temp = new Summary("Newton-Raphson (CD)", context.FileName);
+			Summary summary = new Summary("Newton-Raphson (CD)", context.FileName);
 			if (showSummary || saveSummary)
-				temp.AddLine(new string[] { "i", "x", "J(x)", "f(x)" }, saveSummary);
+				summary.AddLine(new string[] { "i", "x", "J(x)", "f(x)" }, saveSummary);
 
 			int i = 0;
 			Term[] negOne = TermsConverter.ToTerms("-1");
 
 			Term[] x = startingValues;
-			Term[] newx = null;
+			Term[] step = null;
 			Term[] y = null;
 			Term[] Jacobian = null;
 
@@ -239,11 +239,11 @@ namespace NonlinearSolvers.Primitives
 			{
 				y = SharedFunctions.setValues(context.Scope, functions, x);
 				shouldStop = SharedFunctions.isTargetBelowThreshold(context.Scope, y, epsilon_fx);
-				// The step test only applies from the second pass onward, since newx is null
+				// The step test only applies from the second pass onward, since step is null
 				// before the first step.
 				if (i > 0 && !shouldStop)
 				{
-					shouldStop = SharedFunctions.isTargetBelowThreshold(context.Scope, newx, epsilon_Δx);
+					shouldStop = SharedFunctions.isTargetBelowThreshold(context.Scope, step, epsilon_Δx);
 				}
 					// the Jacobian must be updated at each iteration because the x may have changed
 				Jacobian = Jacobian_CD.getJacobian(context.Scope, functions, x, perturbation);
@@ -251,24 +251,24 @@ namespace NonlinearSolvers.Primitives
 				// Rows are logged before the stop check, so the summary also holds the converged
 				// point.
 				if (showSummary || saveSummary)
-					temp.AddLine(context.Scope, new Term[][] { TermsConverter.ToTerms(i.ToString()), x, Jacobian, y }, saveSummary);
+					summary.AddLine(context.Scope, new Term[][] { TermsConverter.ToTerms(i.ToString()), x, Jacobian, y }, saveSummary);
 
 				if (shouldStop) break;
 
-				// Builds J^-1 * y as a term list in postfix order; newx is the Newton step, and x
-				// - newx is the next estimate.
+				// Builds the Newton step J^-1 * y as a term list in postfix order; x - step is the
+				// next estimate.
 				tempListofTerms.Clear(); tempListofTerms.AddRange(Jacobian); tempListofTerms.AddRange(negOne);
 				tempListofTerms.Add(new Term("^", TermType.Operator, 2)); tempListofTerms.AddRange(y);
 				tempListofTerms.Add(new Term("*", TermType.Operator, 2)); tempListofTerms.Add(new Term(Functions.Eval, TermType.Function, 1));
-				newx = Computation.Preprocessing(tempListofTerms.ToArray(), ref context);
+				step = Computation.Preprocessing(tempListofTerms.ToArray(), ref context);
 
-				tempListofTerms.Clear(); tempListofTerms.AddRange(x); tempListofTerms.AddRange(newx);
+				tempListofTerms.Clear(); tempListofTerms.AddRange(x); tempListofTerms.AddRange(step);
 				tempListofTerms.Add(new Term("-", TermType.Operator, 2)); tempListofTerms.Add(new Term(Functions.Eval, TermType.Function, 1));
 				x = Computation.Preprocessing(tempListofTerms.ToArray(), ref context);
 			}
 
 			if (shouldStop)
-				return new Term[][] { x, TermsConverter.ToTerms(i.ToString()), temp.GetMatrix() };
+				return new Term[][] { x, TermsConverter.ToTerms(i.ToString()), summary.GetMatrix() };
 			else
 				throw new Exception(String.Format(Translator.GetString("error_iterations"), --i));
 		}
