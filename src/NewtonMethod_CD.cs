@@ -73,10 +73,10 @@ namespace NonlinearSolvers.Primitives
             Term[] epsilon_Δx = root.ArgsCount >= 3 ? Computation.Preprocessing(args[2], ref context) : TermsConverter.ToTerms("0");
             Term[] perturbation = root.ArgsCount >= 4 ? Computation.Preprocessing(args[3], ref context) : TermsConverter.ToTerms("0");
             Term[] variables = SharedFunctions.pattern2std(args[1], ref context);
-            Store tmpContext = context.Scope.CreateStore();
-            tmpContext.FileName = context.FileName;
-            tmpContext.Optimization = context.Optimization;
-            tmpContext.FractionsTypeNumeric = context.FractionsTypeNumeric;
+            Store ctx = context.Scope.CreateStore();
+            ctx.FileName = context.FileName;
+            ctx.Optimization = context.Optimization;
+            ctx.FractionsTypeNumeric = context.FractionsTypeNumeric;
             functions = SharedFunctions.equations2std(context.Scope, functions, startingValues);
             startingValues = SharedFunctions.variables2std(context.Scope, startingValues);
             epsilon_Δx = SharedFunctions.variables2std(context.Scope, epsilon_Δx);
@@ -88,7 +88,7 @@ namespace NonlinearSolvers.Primitives
             perturbation = UoM.remUnits(context.Scope, perturbation);
             if (root.ArgsCount == 2)
             {
-                epsilon_Δx = Computation.SymbolicCalculation(new Term[] { new Term("10", TermType.Operand, 0), new Term(GlobalParams.DecimalPlaces.ToString(), TermType.Operand, 0), new Term("-", TermType.Operator, 1), new Term("^", TermType.Operator, 2) }.ToArray(), ref tmpContext);
+                epsilon_Δx = Computation.SymbolicCalculation(new Term[] { new Term("10", TermType.Operand, 0), new Term(GlobalParams.DecimalPlaces.ToString(), TermType.Operand, 0), new Term("-", TermType.Operator, 1), new Term("^", TermType.Operator, 2) }, ref ctx);
             }
             int maxIterations = 100;
             bool showSummary = false;
@@ -96,19 +96,19 @@ namespace NonlinearSolvers.Primitives
             bool useGSSstrategy = root.Text == SMathPrimitiveName_2;
             if (root.ArgsCount == 8)
             {
-                int tmpMI = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[4], ref context)));
-                maxIterations = tmpMI > 0 ? tmpMI : maxIterations;
+                int iterations = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[4], ref context)));
+                maxIterations = iterations > 0 ? iterations : maxIterations;
                 showSummary = TermsConverter.ToString(Computation.Preprocessing(args[5], ref context)) != "0" ? true : showSummary;
                 saveSummary = TermsConverter.ToString(Computation.Preprocessing(args[6], ref context)) != "0" ? true : saveSummary;
                 useGSSstrategy = TermsConverter.ToString(Computation.Preprocessing(args[7], ref context)) != "0" ? true : useGSSstrategy;
             }
-            Term[][] addargs = trySolve(functions, startingValues, epsilon_Δx, perturbation, maxIterations, showSummary, saveSummary, useGSSstrategy, ref tmpContext);
+            Term[][] resultTerms = trySolve(functions, startingValues, epsilon_Δx, perturbation, maxIterations, showSummary, saveSummary, useGSSstrategy, ref ctx);
             List<Term> tmpResult = new List<Term>();
-            tmpResult.AddRange(SharedFunctions.PostProcessing(context.Scope, addargs[0], units, variables, ref context));
+            tmpResult.AddRange(SharedFunctions.PostProcessing(context.Scope, resultTerms[0], units, variables, ref context));
             int array_count = 1;
             if (showSummary)
             {
-                tmpResult.AddRange(addargs[1]);
+                tmpResult.AddRange(resultTerms[1]);
                 tmpResult.Add(new Term("1", TermType.Operand, 0));
                 tmpResult.Add(new Term("1", TermType.Operand, 0));
                 tmpResult.Add(new Term(Functions.Mat, TermType.Function, 3));
@@ -116,7 +116,7 @@ namespace NonlinearSolvers.Primitives
             }
             if (saveSummary)
             {
-                tmpResult.AddRange(addargs[2]);
+                tmpResult.AddRange(resultTerms[2]);
                 array_count++;
             }
             // additional results
@@ -140,15 +140,14 @@ namespace NonlinearSolvers.Primitives
             }
             int k_iterates_step = 0;
             int functionSize = SharedFunctions.getNumOfFunctions(context.Scope, functions, startingValues);
-            Term[] firstvalue_j = TermsConverter.ToTerms("1");
-            Term[] firstvalue_n = TermsConverter.ToTerms("2");
+            Term[] one = TermsConverter.ToTerms("1");
+            Term[] two = TermsConverter.ToTerms("2");
             Term[] functionSize_converted = TermsConverter.ToTerms(functionSize.ToString());
             Term[] nextStep_x = startingValues;
             Term[] step = null;
-            Term[] g_alpha = firstvalue_j;
+            Term[] g_alpha = one;
             Term[] expr_g = null;
             Term[] var_x = SharedFunctions.getVariable(functions);
-            Term[] value_target = epsilon_Δx;
             Term[] value_lower = TermsConverter.ToTerms("-1");
             Term[] value_upper = TermsConverter.ToTerms("10");
             int value_maxiterator = 100;
@@ -158,13 +157,13 @@ namespace NonlinearSolvers.Primitives
                 tmpterms.AddRange(functions);
                 tmpterms.Add(new Term("__k__", TermType.Operand, 0));
                 tmpterms.Add(new Term(Functions.El, TermType.Function, 2));
-                tmpterms.AddRange(firstvalue_n);
+                tmpterms.AddRange(two);
                 tmpterms.Add(new Term("^", TermType.Operator, 2));
                 tmpterms.Add(new Term("__k__", TermType.Operand, 0));
-                tmpterms.AddRange(firstvalue_j);
+                tmpterms.AddRange(one);
                 tmpterms.AddRange(functionSize_converted);
                 tmpterms.Add(new Term(Functions.Sum, TermType.Function, 4));
-                tmpterms.AddRange(firstvalue_n);
+                tmpterms.AddRange(two);
                 tmpterms.Add(new Term("/", TermType.Operator, 2));
                 expr_g = Computation.Preprocessing(tmpterms.ToArray(), ref context);
             }
@@ -172,12 +171,12 @@ namespace NonlinearSolvers.Primitives
             {
                 expr_g = functions;
             }
-            bool __foundSolution__ = false;
+            bool foundSolution = false;
             while (k_iterates_step <= maxIterations)
             {
                 tmpterms.Clear();
                 tmpterms.AddRange(Hessian_CD.getHessian(context.Scope, expr_g, nextStep_x, perturbation));
-                tmpterms.AddRange(firstvalue_j);
+                tmpterms.AddRange(one);
                 tmpterms.Add(new Term("-", TermType.Operator, 1));
                 tmpterms.Add(new Term("^", TermType.Operator, 2));
                 tmpterms.AddRange(Gradient_CD.getGradient(context.Scope, expr_g, nextStep_x, perturbation));
@@ -187,15 +186,15 @@ namespace NonlinearSolvers.Primitives
                 step = Computation.Preprocessing(tmpterms.ToArray(), ref context);
                 tmpterms.Clear();
                 tmpterms.AddRange(step);
-                tmpterms.AddRange(firstvalue_n);
+                tmpterms.AddRange(two);
                 tmpterms.Add(new Term("^", TermType.Operator, 2));
                 tmpterms.Add(new Term(Functions.Sqrt, TermType.Function, 1));
-                __foundSolution__ = SharedFunctions.isTargetBelowThreshold(context.Scope, tmpterms.ToArray(), epsilon_Δx);
+                foundSolution = SharedFunctions.isTargetBelowThreshold(context.Scope, tmpterms.ToArray(), epsilon_Δx);
                 if (showSummary | saveSummary)
                 {
                     summary.AddLine(context.Scope, new Term[][] { TermsConverter.ToTerms(k_iterates_step.ToString()), nextStep_x, step, g_alpha }, saveSummary);
                 }
-                if (__foundSolution__)
+                if (foundSolution)
                 {
                     break;
                 }
@@ -207,7 +206,7 @@ namespace NonlinearSolvers.Primitives
                     tmpterms.AddRange(step);
                     tmpterms.Add(new Term("*", TermType.Operator, 2));
                     tmpterms.Add(new Term("+", TermType.Operator, 2));
-                    g_alpha = GoldenSectionSearch.trySolve(SharedFunctions.setValues(context.Scope, expr_g, Computation.Preprocessing(tmpterms.ToArray(), ref context)), value_lower, value_upper, value_target, value_maxiterator, false, saveSummary, true, ref context)[0];
+                    g_alpha = GoldenSectionSearch.trySolve(SharedFunctions.setValues(context.Scope, expr_g, Computation.Preprocessing(tmpterms.ToArray(), ref context)), value_lower, value_upper, epsilon_Δx, value_maxiterator, false, saveSummary, true, ref context)[0];
                 }
                 tmpterms.Clear();
                 tmpterms.AddRange(nextStep_x);
@@ -220,7 +219,7 @@ namespace NonlinearSolvers.Primitives
                 k_iterates_step++;
             }
             // result
-            return new Term[][] { nextStep_x, (__foundSolution__ ? TermsConverter.ToTerms(k_iterates_step.ToString()) : TermsConverter.ToTerms((--k_iterates_step).ToString())), summary.GetMatrix() };
+            return new Term[][] { nextStep_x, (foundSolution ? TermsConverter.ToTerms(k_iterates_step.ToString()) : TermsConverter.ToTerms((--k_iterates_step).ToString())), summary.GetMatrix() };
         }
     }
 }

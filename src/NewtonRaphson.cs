@@ -138,8 +138,8 @@ namespace NonlinearSolvers.Primitives
 			{
 				// int.Parse throws on a non-integer result; values of 0 or below keep the limit of
 				// 100.
-				int test = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[4], ref context)));
-				maxIterations = test > 0 ? test : maxIterations;
+				int iterations = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[4], ref context)));
+				maxIterations = iterations > 0 ? iterations : maxIterations;
 
 				showIterations =
 					TermsConverter.ToString(Computation.Preprocessing(args[5], ref context)) != "0" ? true : showIterations;

@@ -161,8 +161,8 @@ namespace NonlinearSolvers.Primitives
 			{	
 				// int.Parse throws if the symbolic result is not a plain integer; zero or negative
 				// values keep the limit of 100.
-				int test = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[5], ref context)));
-				maxIterations = test > 0 ? test : maxIterations;
+				int iterations = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[5], ref context)));
+				maxIterations = iterations > 0 ? iterations : maxIterations;
 			  
 				// Any flag value other than the text "0" switches the option on.
 				showIterations =
