@@ -118,7 +118,7 @@ namespace NonlinearSolvers.Primitives
             // function with its argument count.
             Term[] functions = Computation.Preprocessing(args[0], ref context);
             Term[] firstGuess_and_simplex = Computation.Preprocessing(args[1], ref context);
-            Term[] stills = (root.ArgsCount >= 3) ? Computation.Preprocessing(args[2], ref context) : TermsConverter.ToTerms("0");
+            Term[] epsilon_Δf = (root.ArgsCount >= 3) ? Computation.Preprocessing(args[2], ref context) : TermsConverter.ToTerms("0");
             // The input pattern is captured before the simplex is reshaped. PostProcessing needs
             // it to give the result the same layout as the user's guess.
             Term[] simplexInputPattern = simplexPattern2std(firstGuess_and_simplex, ref context);
@@ -134,19 +134,19 @@ namespace NonlinearSolvers.Primitives
 
             // Keep the first guess as its own term. It drives variable substitution and unit
             // extraction, while firstGuess_and_simplex is reshaped into the full vertex set.
-            Term[] target = getFirstGuess(context.Scope, firstGuess_and_simplex);
-            functions = SharedFunctions.equations2std(context.Scope, functions, target);
+            Term[] firstGuess = getFirstGuess(context.Scope, firstGuess_and_simplex);
+            functions = SharedFunctions.equations2std(context.Scope, functions, firstGuess);
 
             firstGuess_and_simplex = simplex2std(context.Scope, firstGuess_and_simplex);
 
-            stills = SharedFunctions.variables2std(context.Scope, stills);
+            epsilon_Δf = SharedFunctions.variables2std(context.Scope, epsilon_Δf);
 
             // Units are read from the first guess before they are stripped. They are reattached to
             // the result in PostProcessing, so all iteration runs on plain numbers.
-            Term[] var_units = UoM.getUnits(context.Scope, target);
+            Term[] var_units = UoM.getUnits(context.Scope, firstGuess);
             functions = UoM.remUnits(context.Scope, functions);
             firstGuess_and_simplex = UoM.remUnits(context.Scope, firstGuess_and_simplex);
-            stills = UoM.remUnits(context.Scope, stills);
+            epsilon_Δf = UoM.remUnits(context.Scope, epsilon_Δf);
 
 
             //[Ref: (cont. 13) The RC and the CC (9,10)]
@@ -155,7 +155,7 @@ namespace NonlinearSolvers.Primitives
             {
                 // Default tolerance 10^(-DecimalPlaces). For example, 4 decimal places gives
                 // 0.0001.
-                stills = Computation.SymbolicCalculation
+                epsilon_Δf = Computation.SymbolicCalculation
                     (
                         new List<Term>
                         {
@@ -232,8 +232,8 @@ namespace NonlinearSolvers.Primitives
             {
                 // A zero or negative count keeps the default of 100. Input that does not parse as
                 // an integer throws from int.Parse.
-                int dummyIterations = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[6], ref context)));
-                maxIterations = (dummyIterations > 0) ? dummyIterations : maxIterations;
+                int iterations = int.Parse(TermsConverter.ToString(Computation.SymbolicCalculation(args[6], ref context)));
+                maxIterations = (iterations > 0) ? iterations : maxIterations;
                 showSummary = TermsConverter.ToString(Computation.Preprocessing(args[7], ref context)) != "0" ? true : showSummary;
                 saveSummary = TermsConverter.ToString(Computation.Preprocessing(args[8], ref context)) != "0" ? true : saveSummary;
                 supportInoperative = TermsConverter.ToString(Computation.Preprocessing(args[9], ref context)) != "0" ? true : supportInoperative;
@@ -241,12 +241,12 @@ namespace NonlinearSolvers.Primitives
 
             // The last two booleans fill trySolve's showSummary and saveSummary parameters,
             // matched by position.
-            Term[][] outputs = trySolve(functions, firstGuess_and_simplex, stills, alpha, beta, gamma, maxIterations, saveSummary, supportInoperative, ref sto);
+            Term[][] outputs = trySolve(functions, firstGuess_and_simplex, epsilon_Δf, alpha, beta, gamma, maxIterations, saveSummary, supportInoperative, ref sto);
 
-            List<Term> dummy = new List<Term>();
+            List<Term> resultsMatrix = new List<Term>();
             // The first output is always the solution vertex, mapped back to the caller's pattern
             // and units.
-            dummy.AddRange(SharedFunctions.PostProcessing(context.Scope, outputs[0], var_units, simplexInputPattern, ref context));
+            resultsMatrix.AddRange(SharedFunctions.PostProcessing(context.Scope, outputs[0], var_units, simplexInputPattern, ref context));
 
 
             int numOfElements = 1;
@@ -254,16 +254,16 @@ namespace NonlinearSolvers.Primitives
             {
                 // The iteration count is wrapped as a 1×1 matrix, so that it can sit as one
                 // element of the result column.
-                dummy.AddRange(outputs[1]);
-                dummy.Add(new Term("1", TermType.Constant, 0));
-                dummy.Add(new Term("1", TermType.Constant, 0));
-                dummy.Add(new Term(Functions.Mat, TermType.Function, 3));
+                resultsMatrix.AddRange(outputs[1]);
+                resultsMatrix.Add(new Term("1", TermType.Constant, 0));
+                resultsMatrix.Add(new Term("1", TermType.Constant, 0));
+                resultsMatrix.Add(new Term(Functions.Mat, TermType.Function, 3));
                 numOfElements++;
             }
 
             if (saveSummary)
             {
-                dummy.AddRange(outputs[2]);
+                resultsMatrix.AddRange(outputs[2]);
                 numOfElements++;
             }
 
@@ -271,13 +271,13 @@ namespace NonlinearSolvers.Primitives
             // the table, each included only when requested.
             if (numOfElements > 1)
             {
-                dummy.Add(new Term(numOfElements.ToString(), TermType.Constant, 0));
-                dummy.Add(new Term("1", TermType.Constant, 0));
-                dummy.Add(new Term(Functions.Mat, TermType.Function, 2 + numOfElements));
+                resultsMatrix.Add(new Term(numOfElements.ToString(), TermType.Constant, 0));
+                resultsMatrix.Add(new Term("1", TermType.Constant, 0));
+                resultsMatrix.Add(new Term(Functions.Mat, TermType.Function, 2 + numOfElements));
 
             }
 
-            result = dummy.ToArray();
+            result = resultsMatrix.ToArray();
             return true;
         }
 
@@ -304,18 +304,16 @@ namespace NonlinearSolvers.Primitives
             int x = 0;
             int h = 0;
             int l = 0;
-            // numOfVariables is used throughout as the number of vertices: it bounds the loop
-            // and averages values.
             int numOfFunctions = SharedFunctions.getNumOfFunctions(context.Scope, functions, simplex);
-            int numOfVariables = SharedFunctions.getNumOfElements(context.Scope, simplex);
+            int numOfVertices = SharedFunctions.getNumOfElements(context.Scope, simplex);
 
-            Term[] vector1 = TermsConverter.ToTerms("1");
-            Term[] vector2 = TermsConverter.ToTerms("2");
+            Term[] one = TermsConverter.ToTerms("1");
+            Term[] two = TermsConverter.ToTerms("2");
 
             Term[] count_functions = TermsConverter.ToTerms(numOfFunctions.ToString());
-            Term[] count_variables = TermsConverter.ToTerms(numOfVariables.ToString());
+            Term[] count_vertices = TermsConverter.ToTerms(numOfVertices.ToString());
             // The centroid is that of the vertices other than l, so it is divided by one less.
-            Term[] count_others = TermsConverter.ToTerms((numOfVariables - 1).ToString());
+            Term[] count_others = TermsConverter.ToTerms((numOfVertices - 1).ToString());
 
 
             // Objective = Σ f_k² / 2. For example, residuals 3 and 4 give (9 + 16)/2 = 12.5. With
@@ -327,13 +325,13 @@ namespace NonlinearSolvers.Primitives
                 tmp.AddRange(functions);
                 tmp.Add(new Term("__k__", TermType.Constant, 0));
                 tmp.Add(new Term(Functions.El, TermType.Function, 2));
-                tmp.AddRange(vector2);
+                tmp.AddRange(two);
                 tmp.Add(new Term("^", TermType.Operator, 2));
                 tmp.Add(new Term("__k__", TermType.Constant, 0));
-                tmp.AddRange(vector1);
+                tmp.AddRange(one);
                 tmp.AddRange(count_functions);
                 tmp.Add(new Term(Functions.Sum, TermType.Function, 4));
-                tmp.AddRange(vector2);
+                tmp.AddRange(two);
                 tmp.Add(new Term("/", TermType.Operator, 2));
                 allModuli = Computation.Preprocessing(tmp.ToArray(), ref context);
             }
@@ -358,7 +356,7 @@ namespace NonlinearSolvers.Primitives
                 sto = new List<Term>();
 
                 // (7.1)
-                for (z = 1; z <= numOfVariables; z++)
+                for (z = 1; z <= numOfVertices; z++)
                 {
                     // Function value at vertex z. The same substitution is repeated later instead
                     // of caching the values.
@@ -410,25 +408,25 @@ namespace NonlinearSolvers.Primitives
                 tmp.Clear();
                 tmp.AddRange(all_ysimplex);
                 tmp.Add(new Term(Functions.Sum, TermType.Function, 1));
-                tmp.AddRange(count_variables);
+                tmp.AddRange(count_vertices);
                 tmp.Add(new Term("/", TermType.Operator, 2));
                 tmp.Add(new Term(Functions.Eval, TermType.Function, 1));
-                Term[] y0_argmax_obj = Computation.Preprocessing(tmp.ToArray(), ref context);
+                Term[] y_mean = Computation.Preprocessing(tmp.ToArray(), ref context);
 
                 // (7.3)
                 tmp.Clear();
                 tmp.AddRange(all_ysimplex);
                 tmp.Add(new Term("__k__", TermType.Constant, 0));
                 tmp.Add(new Term(Functions.El, TermType.Function, 2));
-                tmp.AddRange(y0_argmax_obj);
+                tmp.AddRange(y_mean);
                 tmp.Add(new Term("-", TermType.Operator, 2));
-                tmp.AddRange(vector2);
+                tmp.AddRange(two);
                 tmp.Add(new Term("^", TermType.Operator, 2));
                 tmp.Add(new Term("__k__", TermType.Constant, 0));
-                tmp.AddRange(vector1);
-                tmp.AddRange(count_variables);
+                tmp.AddRange(one);
+                tmp.AddRange(count_vertices);
                 tmp.Add(new Term(Functions.Sum, TermType.Function, 4));
-                tmp.AddRange(count_variables);
+                tmp.AddRange(count_vertices);
                 tmp.Add(new Term("/", TermType.Operator, 2));
                 tmp.Add(new Term(Functions.Sqrt, TermType.Function, 1));
                 convergence = SharedFunctions.isTargetBelowThreshold(context.Scope, tmp.ToArray(), epsilon_Δf);
@@ -457,8 +455,8 @@ namespace NonlinearSolvers.Primitives
                 tmp.Add(new Term("__i__", TermType.Constant, 0));
                 tmp.Add(new Term(Functions.El, TermType.Function, 2));
                 tmp.Add(new Term("__i__", TermType.Constant, 0));
-                tmp.AddRange(vector1);
-                tmp.AddRange(count_variables);
+                tmp.AddRange(one);
+                tmp.AddRange(count_vertices);
                 tmp.Add(new Term(Functions.Sum, TermType.Function, 4));
                 tmp.AddRange(simplex);
                 tmp.Add(new Term(l.ToString(), TermType.Constant, 0));
@@ -471,7 +469,7 @@ namespace NonlinearSolvers.Primitives
 
                 // (8.2)
                 tmp.Clear();
-                tmp.AddRange(vector1);
+                tmp.AddRange(one);
                 tmp.AddRange(var_α);
                 tmp.Add(new Term("+", TermType.Operator, 2));
                 tmp.AddRange(yc);
@@ -496,7 +494,7 @@ namespace NonlinearSolvers.Primitives
                 {
                     // (9.2)
                     tmp.Clear();
-                    tmp.AddRange(vector1);
+                    tmp.AddRange(one);
                     tmp.AddRange(var_γ);
                     tmp.Add(new Term("+", TermType.Operator, 2));
                     tmp.AddRange(yr);
@@ -530,7 +528,7 @@ namespace NonlinearSolvers.Primitives
                     // (9.3)
                     int k = 1;
                     bool flag = true;
-                    for (; k <= numOfVariables; k++)
+                    for (; k <= numOfVertices; k++)
                     {
                         if (k != l)
                         {
@@ -572,15 +570,15 @@ namespace NonlinearSolvers.Primitives
                         tmp.Add(new Term(l.ToString(), TermType.Constant, 0));
                         tmp.Add(new Term(Functions.El, TermType.Function, 2));
                         tmp.Add(new Term("*", TermType.Operator, 2));
-                        tmp.AddRange(vector1);
+                        tmp.AddRange(one);
                         tmp.AddRange(var_β);
                         tmp.Add(new Term("-", TermType.Operator, 2));
                         tmp.AddRange(simplex);
                         tmp.Add(new Term("__i__", TermType.Constant, 0));
                         tmp.Add(new Term(Functions.El, TermType.Function, 2));
                         tmp.Add(new Term("__i__", TermType.Constant, 0));
-                        tmp.AddRange(vector1);
-                        tmp.AddRange(count_variables);
+                        tmp.AddRange(one);
+                        tmp.AddRange(count_vertices);
                         tmp.Add(new Term(Functions.Sum, TermType.Function, 4));
                         tmp.AddRange(simplex);
                         tmp.Add(new Term(l.ToString(), TermType.Constant, 0));
@@ -607,13 +605,13 @@ namespace NonlinearSolvers.Primitives
                             // original x_h even after vertex h has been rewritten, which leaves it
                             // unchanged.
                             Term[][] tmp_all_ysimplex = Expression.Split(simplex, simplex.Length - 1);
-                            for (int i = 1; i <= numOfVariables; i++)
+                            for (int i = 1; i <= numOfVertices; i++)
                             {
                                 tmp.Clear();
                                 tmp.AddRange(tmp_all_ysimplex[i - 1]);
                                 tmp.AddRange(tmp_all_ysimplex[h - 1]);
                                 tmp.Add(new Term("+", TermType.Operator, 2));
-                                tmp.AddRange(vector2);
+                                tmp.AddRange(two);
                                 tmp.Add(new Term("/", TermType.Operator, 2));
                                 tmp.Add(new Term(Functions.Eval, TermType.Function, 1));
                                 simplexUpdate(tmp.ToArray(), i, ref simplex);
