@@ -58,14 +58,10 @@ namespace NonlinearSolvers.Primitives
             Computation.Preprocessing(args[1], ref context); 
 
             // The third and fourth arguments are preprocessed only when the call supplies them.
-            if (root.ArgsCount < 3)
-                TermsConverter.ToTerms("0");
-            else
+            if (root.ArgsCount >= 3)
                 Computation.Preprocessing(args[2], ref context);
 
-            if (root.ArgsCount < 4)
-                TermsConverter.ToTerms("0");
-            else
+            if (root.ArgsCount >= 4)
                 Computation.Preprocessing(args[3], ref context);
             // Always sets result to a text term and returns true, whatever the arguments.
             result = TermsConverter.ToTerms("\"under development :)\"");
