@@ -145,7 +145,7 @@ namespace NonlinearSolvers.Primitives
             bool saveSummary = false;
 
             Term[][] solution;
-            List<Term> l1;
+            List<Term> resultsMatrix;
             int nOut;
 
             // int.Parse throws if the iteration argument does not evaluate to a plain integer.
@@ -161,33 +161,33 @@ namespace NonlinearSolvers.Primitives
 
             solution = trySolve(function, variable, bound_P2, epsilon_fx, epsilon_Δx, maxIterations, showSummary, saveSummary, ref scope);
 
-            l1 = new List<Term>();
-            l1.AddRange(SharedFunctions.PostProcessing(context.Scope, solution[0], globalUnits, pVal, ref context));
+            resultsMatrix = new List<Term>();
+            resultsMatrix.AddRange(SharedFunctions.PostProcessing(context.Scope, solution[0], globalUnits, pVal, ref context));
 
             nOut = 1;
             // The iteration count is wrapped as a 1×1 matrix, so it sits as one element in the
             // output vector.
             if (showIterations) {
-                l1.AddRange(solution[1]);
-                l1.Add(new Term("1", TermType.Operand, 0));
-                l1.Add(new Term("1", TermType.Operand, 0));
-                l1.Add(new Term(Functions.Mat, TermType.Function, 3));
+                resultsMatrix.AddRange(solution[1]);
+                resultsMatrix.Add(new Term("1", TermType.Operand, 0));
+                resultsMatrix.Add(new Term("1", TermType.Operand, 0));
+                resultsMatrix.Add(new Term(Functions.Mat, TermType.Function, 3));
                 nOut++;
             }
             if (showSummary) {
-                l1.AddRange(solution[2]);
+                resultsMatrix.AddRange(solution[2]);
                 nOut++;
             }
             // With any extra output, the result becomes an nOut×1 column: root first, then the
             // count, then the table, in that order. With no extra output the bare root is
             // returned.
             if (nOut > 1) {
-                l1.Add(new Term(nOut.ToString(), TermType.Operand, 0));
-                l1.Add(new Term("1", TermType.Operand, 0));
-                l1.Add(new Term(Functions.Mat, TermType.Function, 2 + nOut));
+                resultsMatrix.Add(new Term(nOut.ToString(), TermType.Operand, 0));
+                resultsMatrix.Add(new Term("1", TermType.Operand, 0));
+                resultsMatrix.Add(new Term(Functions.Mat, TermType.Function, 2 + nOut));
             }
 
-            result = l1.ToArray();
+            result = resultsMatrix.ToArray();
             return true;
         }
 
