@@ -17,32 +17,28 @@ namespace NonlinearSolvers.Primitives
 		//Properties
 		public static TermInfo GetTermInfos_2()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_2"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_2"),
 				"Newton", GlobalParams.DecimalPlaces), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix), 
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 
 		public static TermInfo GetTermInfos_3()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_3"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_3"),
 				"Newton"), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
 					new ArgumentInfo(ArgumentSections.Vector),
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 
 		public static TermInfo GetTermInfos_4()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_4"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_4"),
 				"Newton"),	FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
@@ -50,13 +46,11 @@ namespace NonlinearSolvers.Primitives
 					new ArgumentInfo(ArgumentSections.Vector),
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 
 		public static TermInfo GetTermInfos_8()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_8"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_dialog_8"),
 				"Newton"), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
@@ -68,8 +62,6 @@ namespace NonlinearSolvers.Primitives
 					new ArgumentInfo(ArgumentSections.General),
 					new ArgumentInfo(ArgumentSections.General)
 				});
-
-			return temp;
 		}
 
 		//Methods

@@ -16,32 +16,28 @@ namespace NonlinearSolvers.Primitives
 
 		public static TermInfo GetTermInfos_2()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_2"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_2"),
 				"Newton", GlobalParams.DecimalPlaces), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 
 		public static TermInfo GetTermInfos_3()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_3"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_3"),
 				"Newton"), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
 					new ArgumentInfo(ArgumentSections.Vector),
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 
 		public static TermInfo GetTermInfos_4()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_4"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_4"),
 				"Newton"), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
@@ -49,12 +45,10 @@ namespace NonlinearSolvers.Primitives
 					new ArgumentInfo(ArgumentSections.Vector),
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 		public static TermInfo GetTermInfos_5()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_5"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_5"),
 				"Newton"), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
@@ -63,12 +57,10 @@ namespace NonlinearSolvers.Primitives
 					new ArgumentInfo(ArgumentSections.Vector),
 					new ArgumentInfo(ArgumentSections.Vector)
 				});
-
-			return temp;
 		}
 		public static TermInfo GetTermInfos_9()
 		{
-			TermInfo temp = new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_9"),
+			return new TermInfo(SMathPrimitiveName, TermType.Function, String.Format(Translator.GetString("RFM_multi_CD_dialog_9"),
 				"Newton"), FunctionSections.None, true,
 				new ArgumentInfo[] {
 					new ArgumentInfo(ArgumentSections.Open + ArgumentSections.Range + ArgumentSections.Matrix),
@@ -81,8 +73,6 @@ namespace NonlinearSolvers.Primitives
 					new ArgumentInfo(ArgumentSections.General),
 					new ArgumentInfo(ArgumentSections.General)
 				});
-
-			return temp;
 		}
 
 		//Methods
